@@ -28,14 +28,15 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=33.236683
 http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=29.93921621550838&long=-97.66101778200925&market=austin&sf=1,2,3,4&sold_within_days=90&v=8&zoomLevel=8&pkg=-&status=131&time_on_market_range=-&v=8&num_homes=1500000&sp=t&al=3
 http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.861602666017454&long=-71.42025184908795&market=boston&sf=1,2,3,4&sold_within_days=90&v=8&zoomLevel=8&pkg=-&status=131&time_on_market_range=-&v=8&num_homes=1500000&sp=t&al=3
 http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.22613710919862&long=-89.08735889402305&market=chicago&sf=1,2,3,4&sold_within_days=90&v=8&zoomLevel=8&pkg=-&status=131&time_on_market_range=-&v=8&num_homes=1500000&sp=t&al=3".Split(new string[] {
-            "\r\n"}, StringSplitOptions.RemoveEmptyEntries);
+            "\r\n", "\n"}, StringSplitOptions.RemoveEmptyEntries);
 
     
         static void Main(string[] args) {
+            if (args.Length > 0) connectionString = args[0];
             string processor = "http://203.0.113.10/gcserverproduction/Fuser.ashx";
 
             foreach (var mlsline in mlss.Split(new string[] {
-                "\r\n"}, StringSplitOptions.RemoveEmptyEntries)) {
+                "\r\n", "\n"}, StringSplitOptions.RemoveEmptyEntries)) {
                 mlsstates.Add(mlsline.Split(new[] {
                     '\t'
                 })[0], mlsline.Split(new[] {
