@@ -502,7 +502,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                         using (
                                             SqlCommand cmd2 =
                                                 new SqlCommand(
-                                                    "insert into eventlog ([event]) values('err: " + error.Replace("'", "''") + "'",
+                                                    "insert into eventlog ([event]) values('err: " + error.Replace("'", "''") + "')",
                                                     cnn2)) {
                                             cnn2.Open();
                                             cmd2.ExecuteNonQuery();
@@ -543,7 +543,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                         using (
                                             SqlCommand cmd2 =
                                                 new SqlCommand(
-                                                    "insert into eventlog ([event]) values('err: " + error.Replace("'", "''") + "'",
+                                                    "insert into eventlog ([event]) values('err: " + error.Replace("'", "''") + "')",
                                                     cnn2)) {
                                             cnn2.Open();
                                             cmd2.ExecuteNonQuery();
