@@ -18,13 +18,13 @@ namespace RedfinSitter.Tests {
         static string Listings(params string[] markets) {
             return "market\tnumber\tstreet\ttype\tcity\tstate\tzip\turl\tprice_display\tmls_status\tlast_sale_date\tbeds\tbaths\tsqft\tparcel\tsearch_result_clusters\tlisting\n" +
                    string.Concat(markets.SelectMany(m => Enumerable.Range(0, 4).Select(k => {
-                       var n = See(m) + k;
+                       var n = FirstNumber(m) + k;
                        return m + "\t" + n + "\tOak\tSt\tTown\tST\t00001\t/home/" + n + "\t" + Kinds[k, 0] + "\t" + Kinds[k, 1] +
                               "\t2020-01-02\t3\t2\t1500\tlot\tnone\t" + n + "\n";
                    })));
         }
 
-        static int See(string market) => System.Array.IndexOf(Markets, market) * 10;
+        static int FirstNumber(string market) => System.Array.IndexOf(Markets, market) * 10;
 
         static string Url(int n) => "http://www.redfin.com/home/" + n;
 
