@@ -74,7 +74,7 @@ namespace Stubs {
 
         static void Send(Stream stream, byte[] message) {
             var id = 1;
-            for (var at = 0; at == 0 || at < message.Length; at += 4088) {
+            for (var at = 0; at < message.Length; at += 4088) {
                 var size = Math.Min(4088, message.Length - at);
                 var last = at + size == message.Length;
                 var packet = new byte[size + 8];

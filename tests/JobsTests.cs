@@ -37,7 +37,7 @@ namespace RedfinSitter.Tests {
                 Assert.Equal(20, run.Scalar("select count(*) from infosources"));
                 var jobs = run.Query("select url, price, listingstatus from jobs where state=1");
                 Assert.Equal(80, jobs.Count);
-                Assert.All(jobs, j => Assert.Equal(Expected[int.Parse(((string)j[0]).Substring(27)) % 10], j[1] + "|" + j[2]));
+                Assert.All(jobs, j => Assert.Equal(Expected[int.Parse(((string)j[0]).Split('/').Last()) % 10], j[1] + "|" + j[2]));
 
                 Assert.Equal(72, run.Scalar("select count(*) from entities"));
                 Assert.Equal(72, run.Scalar("select count(*) from entities e join jobs j on j.id=e.besturlid and j.url=e.url where e.state=3"));
@@ -50,8 +50,8 @@ namespace RedfinSitter.Tests {
                 Assert.Equal("$250,000", values["price_display"]);
                 Assert.Equal(14, run.Scalar("select count(*) from AttributeTypes"));
 
-                run.Until(() => run.Count(run.StubOutput, l => l.StartsWith("listrunended ")) >= 19);
-                var ended = run.StubOutput.Where(l => l.StartsWith("listrunended ")).Distinct().ToList();
+                run.Until(() => run.Lines(run.StubOutput).Count(l => l.StartsWith("listrunended ")) >= 19);
+                var ended = run.Lines(run.StubOutput).Where(l => l.StartsWith("listrunended ")).Distinct().ToList();
                 Assert.Equal(19, ended.Count);
                 Assert.DoesNotContain(ended, l => l.Contains("market=socal&sf=&sold_within_days=10&"));
             }
@@ -84,7 +84,7 @@ namespace RedfinSitter.Tests {
             var listings = Listings(Markets);
             using (var run = new Run(Listings(Markets.Where(m => m != "denver").ToArray()))) {
                 run.StartProgram();
-                run.Until(() => run.Count(run.ProgramOutput, l => l == "Short response") >= 3);
+                run.Until(() => run.Lines(run.ProgramOutput).Count(l => l == "Short response") >= 3);
                 Assert.Equal(5, run.Scalar("select count(*) from infosources"));
 
                 File.WriteAllText(run.Listings, listings);
@@ -103,7 +103,7 @@ namespace RedfinSitter.Tests {
                 var logged = (string)run.Query("select [event] from eventlog")[0][0];
                 Assert.StartsWith("err: SQLite Error 1: 'no such table: AttributeTypes'", logged);
                 Assert.Contains("select * from AttributeTypes where name='number'", logged);
-                Assert.True(run.Count(run.StubOutput, l => l.Contains("no such table: AttributeTypes")) >= 10);
+                Assert.True(run.Lines(run.StubOutput).Count(l => l.Contains("no such table: AttributeTypes")) >= 10);
             }
         }
     }

@@ -52,16 +52,16 @@ namespace RedfinSitter.Tests {
             return process;
         }
 
-        public int Count(List<string> output, Func<string, bool> line) {
-            lock (output) return output.Count(line);
+        // the lines so far, copied while the process may still be writing
+        public List<string> Lines(List<string> output) {
+            lock (output) return output.ToList();
         }
 
-        public int Ends() => Count(ProgramOutput, l => l == "================= END =========================");
+        public int Ends() => Lines(ProgramOutput).Count(l => l == "================= END =========================");
 
         public void Until(Func<bool> done) {
             for (var wait = Stopwatch.StartNew(); !done(); Thread.Sleep(50)) {
-                if (wait.Elapsed.TotalSeconds > 90)
-                    lock (ProgramOutput) throw new TimeoutException(string.Join("\n", ProgramOutput.TakeLast(30)));
+                if (wait.Elapsed.TotalSeconds > 90) throw new TimeoutException(string.Join("\n", Lines(ProgramOutput).TakeLast(30)));
             }
         }
 
