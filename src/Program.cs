@@ -478,7 +478,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
         public static DataTable GetDataTable(string sql) {
             var count = 10;
             var exciton = new Exception("none");
-            while (true) {
+            while (count > 0) {
                 count--;
                 try {
                     using (SqlConnection cnn = new SqlConnection(connectionString)) {
@@ -516,13 +516,14 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                     exciton = exception;
                 }
             }
+            throw exciton;
         }
 
 
         public static void ExecuteSQL(string sql) {
             var count = 10;
             var exciton = new Exception("none");
-            while (true) {
+            while (count > 0) {
                 count--;
                 try {
                     using (SqlConnection cnn = new SqlConnection(connectionString)) {
@@ -557,6 +558,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                     exciton = exception;
                 }
             }
+            throw exciton;
         }
     }
 }
