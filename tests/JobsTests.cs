@@ -103,7 +103,8 @@ namespace RedfinSitter.Tests {
                 var logged = (string)run.Query("select [event] from eventlog")[0][0];
                 Assert.StartsWith("err: SQLite Error 1: 'no such table: AttributeTypes'", logged);
                 Assert.Contains("select * from AttributeTypes where name='number'", logged);
-                Assert.True(run.Lines(run.StubOutput).Count(l => l.Contains("no such table: AttributeTypes")) >= 10);
+                // the stand-in prints each failure; its output may come in after the row is seen
+                run.Until(() => run.Lines(run.StubOutput).Count(l => l.Contains("no such table: AttributeTypes")) >= 10);
                 // after the tenth try the error surfaces: the program prints it and the list run still ends
                 run.Until(() => run.Ends() >= 1);
                 Assert.Contains("no such table: AttributeTypes", string.Join("\n", run.Lines(run.ProgramOutput)));
