@@ -443,7 +443,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
         /// <returns>a dataset of the resulting returned data</returns>
         public static DataSet GetDataSet(string sql) {
             var count = 10;
-            var exciton = new Exception("none");
+            var lastexception = new Exception("none");
             while (count-- > 0) {
                 try {
                     using (SqlConnection cnn = new SqlConnection(connectionString)) {
@@ -459,15 +459,15 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                 cnn.Close();
                                 return ds;
                             } catch (Exception exception) {
-                                exciton = exception;
+                                lastexception = exception;
                             }
                         }
                     }
                 } catch (Exception exception) {
-                    exciton = exception;
+                    lastexception = exception;
                 }
             }
-            throw exciton;
+            throw lastexception;
         }
 
         /// <summary>
@@ -477,7 +477,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
         /// <returns>a dataset of the resulting returned data</returns>
         public static DataTable GetDataTable(string sql) {
             var count = 10;
-            var exciton = new Exception("none");
+            var lastexception = new Exception("none");
             while (count > 0) {
                 count--;
                 try {
@@ -494,7 +494,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                     return table;
                                 }
                             } catch (Exception exception) {
-                                exciton = exception;
+                                lastexception = exception;
                                 if (count == 0) {
                                     var error = exception.Message + "\r\n" + sql + "\r\n" +
                                                 exception.StackTrace;
@@ -513,16 +513,16 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                         }
                     }
                 } catch (Exception exception) {
-                    exciton = exception;
+                    lastexception = exception;
                 }
             }
-            throw exciton;
+            throw lastexception;
         }
 
 
         public static void ExecuteSQL(string sql) {
             var count = 10;
-            var exciton = new Exception("none");
+            var lastexception = new Exception("none");
             while (count > 0) {
                 count--;
                 try {
@@ -536,7 +536,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                 cmd.ExecuteNonQuery();
                                 return;
                             } catch (Exception exception) {
-                                exciton = exception;
+                                lastexception = exception;
                                 if (count == 0) {
                                     var error = exception.Message + "\r\n" + sql + "\r\n" +
                                                 exception.StackTrace;
@@ -555,10 +555,10 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                         }
                     }
                 } catch (Exception exception) {
-                    exciton = exception;
+                    lastexception = exception;
                 }
             }
-            throw exciton;
+            throw lastexception;
         }
     }
 }
