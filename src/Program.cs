@@ -99,11 +99,11 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                     var url = "";
                                     var price = "";
                                     var status = "unknown";
-                                    var entityid = "";
+                                    var mlsstatus = "";
                                     var bestid = "";
                                     var display_type = "";
                                     var type = "";
-                                    var error = "-99";
+                                    var entityid = "-99";
                                     var sold_on = "";
 
                                     var parsedattributes = new DataTable();
@@ -137,7 +137,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                         fieldname = fieldname.Replace("unmapped", "");
                                         if (fieldname == "price_display") price = value;
                                         if (fieldname == "url") url = "http://www.redfin.com" + value;
-                                        if (fieldname == "mls_status") entityid = value;
+                                        if (fieldname == "mls_status") mlsstatus = value;
                                         if (fieldname == "last_sale_price" && price == "") price = value;
                                         if (fieldname == "last_sale_price_display" && price == "") price = value;
                                         if (fieldname == "display_type") display_type = value;
@@ -155,7 +155,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                             fieldname, value
                                         });
                                     }
-                                    switch (entityid) {
+                                    switch (mlsstatus) {
                                         case "210":
                                             status = "back on market";
                                             break;
@@ -167,8 +167,8 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                             status = "sold";
                                             break;
                                     }
-                                    if (mlsstates.ContainsKey(entityid))
-                                        status = mlsstates[entityid];
+                                    if (mlsstates.ContainsKey(mlsstatus))
+                                        status = mlsstates[mlsstatus];
                                     else if (status == "unknown") {
                                         if (display_type == "3" || type == "3" || type == "6")
                                             status = "sold";
@@ -191,7 +191,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                             GetDataTable(
                                                 "insert into jobs (state,URL,projectID,infosourceid,round,page,indonpage,forentityid,price,listingstatus) values (1,'" +
                                                 url.Replace("'", "''") + "','7'," + listid + "," + round + ",1," + (s - 1) + ",'" +
-                                                error + "','" + price + "','" + status + "');select @@identity");
+                                                entityid + "','" + price + "','" + status + "');select @@identity");
                                         Console.WriteLine(DateTime.Now.Second + ": new $" + price + " - " + s + " - " + status);
                                         bestid = thisurl.Rows[0][0].ToString();
                                         goodjob = true;
@@ -205,7 +205,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                                 GetDataTable(
                                                     "insert into jobs (state,URL,projectID,infosourceid,round,page,indonpage,forentityid,price,listingstatus) values (3,'" +
                                                     url.Replace("'", "''") + "','7'," + listid + "," + round + ",1," + (s - 1) + ",'" +
-                                                    error + "','" + price + "','" + status + "');select @@identity");
+                                                    entityid + "','" + price + "','" + status + "');select @@identity");
                                             Console.WriteLine(DateTime.Now.Second + ": update $" + price + " - " + s + " - " + status);
                                             goodjob = true;
                                             bestid = thisurl.Rows[0][0].ToString();
@@ -215,7 +215,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                                 GetDataTable(
                                                     "insert into jobs (state,URL,projectID,infosourceid,round,page,indonpage,forentityid,price,listingstatus) values (4,'" +
                                                     url.Replace("'", "''") + "','7'," + listid + "," + round + ",1," + (s - 1) + ",'" +
-                                                    error + "','" + price + "','" + status + "');select @@identity");
+                                                    entityid + "','" + price + "','" + status + "');select @@identity");
                                             Console.WriteLine(DateTime.Now.Second + ": unchanged $" + price + " - " + s + " - " + status);
                                         }
                                     }
@@ -228,16 +228,16 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                                 entityrow =
                                                     GetDataTable("insert into entities (url,bestURLID,state) values ('" +
                                                                  url.Replace("'", "''") + "'," + bestid + ",1); select @@identity");
-                                                error = entityrow.Rows[0][0].ToString();
+                                                entityid = entityrow.Rows[0][0].ToString();
                                             } catch (Exception) {
                                                 
                                             }
                                         } else {
-                                            error = entityrow.Rows[0]["id"].ToString();
+                                            entityid = entityrow.Rows[0]["id"].ToString();
                                             ExecuteSQL("update jobs set price='" + price.Replace("'", "''") + "',listingstatus='" +
                                                        status.Replace("'", "''") + "' where id=" + entityrow.Rows[0]["besturlid"]);
                                         }
-                                        ExecuteSQL("update jobs set forentityid='" + error + "' where id=" + bestid);
+                                        ExecuteSQL("update jobs set forentityid='" + entityid + "' where id=" + bestid);
                                     }
                                     var attvals = GetDataTable("select * from  JobsAttributesValues where jobid=" + bestid);
                                     foreach (DataRow attribute in parsedattributes.Rows) {
@@ -274,7 +274,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                     }
                                     // if this job is the best update the listing entity
                                     if (goodjob) {
-                                        ExecuteSQL("update entities set state=3,besturlid=" + bestid + " where id=" + error);
+                                        ExecuteSQL("update entities set state=3,besturlid=" + bestid + " where id=" + entityid);
                                     }
                                     Console.WriteLine(url);
                                 }
