@@ -44,7 +44,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                 })[1]);
             }
 
-            var mlstables = new Dictionary<string, string>();
+            var attributetypeids = new Dictionary<string, string>();
 
             while (true) {
                 foreach (var list in lists) {
@@ -242,8 +242,8 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                     var attvals = GetDataTable("select * from  JobsAttributesValues where jobid=" + bestid);
                                     foreach (DataRow attribute in parsedattributes.Rows) {
                                         var attid = "";
-                                        if (mlstables.ContainsKey(attribute["Field"].ToString()))
-                                            attid = mlstables[attribute["Field"].ToString()];
+                                        if (attributetypeids.ContainsKey(attribute["Field"].ToString()))
+                                            attid = attributetypeids[attribute["Field"].ToString()];
                                         else {
                                             if (attribute["Field"].ToString() == "listing") continue;
                                             if (attribute["Field"].ToString() == "search_result_clusters") continue;
@@ -258,7 +258,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                                                  attribute["Field"].ToString().Replace("'", "''") + "'");
                                             }
                                             attid = atttablerow.Rows[0]["ID"].ToString();
-                                            mlstables.Add(attribute["Field"].ToString(), attid);
+                                            attributetypeids.Add(attribute["Field"].ToString(), attid);
                                         }
                                         var attvalue = attribute["Value"].ToString().Trim().TrimEnd(new[] {
                                             '\r', '\n'
