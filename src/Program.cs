@@ -73,7 +73,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                     var listid = listdata.Rows[0]["id"].ToString();
                     var round = listdata.Rows[0]["round"].ToString();
 
-                    var s = 0;
+                    var resultcount = 0;
                     int i = 0;
                     while (i < listcontents.Length - 100) {
                         while (true) {
@@ -94,7 +94,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                     }, StringSplitOptions.RemoveEmptyEntries);
                                     // not really a listing, no address, skip it
                                     if (fields.Count() < 5) continue;
-                                    if (s++ == 0) continue; // ignore the first result, its the group contents (med, avg, low price)
+                                    if (resultcount++ == 0) continue; // ignore the first result, its the group contents (med, avg, low price)
                                     var goodjob = false;
                                     var url = "";
                                     var price = "";
@@ -183,40 +183,40 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                         if (price == "Not for sale") status = price + "\r\n" + status;
                                         price = "0";
                                     }
-                                    var thisurl = GetDataTable("select top 1 * from jobs where url='" + url.Replace("'", "''") +
+                                    var jobrow = GetDataTable("select top 1 * from jobs where url='" + url.Replace("'", "''") +
                                                                "' and infosourceid=" + listid + " order by id desc");
                                     // new job added
-                                    if (thisurl.Rows.Count == 0) {
-                                        thisurl =
+                                    if (jobrow.Rows.Count == 0) {
+                                        jobrow =
                                             GetDataTable(
                                                 "insert into jobs (state,URL,projectID,infosourceid,round,page,indonpage,forentityid,price,listingstatus) values (1,'" +
-                                                url.Replace("'", "''") + "','7'," + listid + "," + round + ",1," + (s - 1) + ",'" +
+                                                url.Replace("'", "''") + "','7'," + listid + "," + round + ",1," + (resultcount - 1) + ",'" +
                                                 entityid + "','" + price + "','" + status + "');select @@identity");
-                                        Console.WriteLine(DateTime.Now.Second + ": new $" + price + " - " + s + " - " + status);
-                                        bestid = thisurl.Rows[0][0].ToString();
+                                        Console.WriteLine(DateTime.Now.Second + ": new $" + price + " - " + resultcount + " - " + status);
+                                        bestid = jobrow.Rows[0][0].ToString();
                                         goodjob = true;
                                     } // job url found
                                     else {
-                                        bestid = thisurl.Rows[0][0].ToString();
+                                        bestid = jobrow.Rows[0][0].ToString();
                                         // if price or status have changed create a new job entry but it will likely not be better
-                                        if ((status != thisurl.Rows[0]["listingstatus"].ToString()) ||
-                                            (price != thisurl.Rows[0]["price"].ToString())) {
-                                            thisurl =
+                                        if ((status != jobrow.Rows[0]["listingstatus"].ToString()) ||
+                                            (price != jobrow.Rows[0]["price"].ToString())) {
+                                            jobrow =
                                                 GetDataTable(
                                                     "insert into jobs (state,URL,projectID,infosourceid,round,page,indonpage,forentityid,price,listingstatus) values (3,'" +
-                                                    url.Replace("'", "''") + "','7'," + listid + "," + round + ",1," + (s - 1) + ",'" +
+                                                    url.Replace("'", "''") + "','7'," + listid + "," + round + ",1," + (resultcount - 1) + ",'" +
                                                     entityid + "','" + price + "','" + status + "');select @@identity");
-                                            Console.WriteLine(DateTime.Now.Second + ": update $" + price + " - " + s + " - " + status);
+                                            Console.WriteLine(DateTime.Now.Second + ": update $" + price + " - " + resultcount + " - " + status);
                                             goodjob = true;
-                                            bestid = thisurl.Rows[0][0].ToString();
+                                            bestid = jobrow.Rows[0][0].ToString();
                                         } else // no change
                                         {
-                                            thisurl =
+                                            jobrow =
                                                 GetDataTable(
                                                     "insert into jobs (state,URL,projectID,infosourceid,round,page,indonpage,forentityid,price,listingstatus) values (4,'" +
-                                                    url.Replace("'", "''") + "','7'," + listid + "," + round + ",1," + (s - 1) + ",'" +
+                                                    url.Replace("'", "''") + "','7'," + listid + "," + round + ",1," + (resultcount - 1) + ",'" +
                                                     entityid + "','" + price + "','" + status + "');select @@identity");
-                                            Console.WriteLine(DateTime.Now.Second + ": unchanged $" + price + " - " + s + " - " + status);
+                                            Console.WriteLine(DateTime.Now.Second + ": unchanged $" + price + " - " + resultcount + " - " + status);
                                         }
                                     }
                                     var goodentity = true;
