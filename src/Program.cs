@@ -56,8 +56,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                             client.Timeout = -1;
                             client.Headers [HttpRequestHeader.UserAgent] =
                                 "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/535.2 (KHTML, like Gecko) Chrome/15.0.874.121 Safari/535.2";
-                            var listsource = list;
-                            listcontents.Append(client.DownloadString(listsource));
+                            listcontents.Append(client.DownloadString(list));
                             if (listcontents.Length < 1000) throw new Exception("Short response");
                         } catch (Exception e) {
                             Console.WriteLine(e.Message);
@@ -143,7 +142,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                                         if (fieldname == "display_type") display_type = value;
                                         if (fieldname == "property_type_raw") type = value;
                                         if (fieldname == "last_sale_date") {
-                                            var outdate = new DateTime();
+                                            DateTime outdate;
                                             if (DateTime.TryParse(value, out outdate)) {
                                                 sold_on = value;
                                                 parsedattributes.Rows.Add(new object[] {
@@ -286,7 +285,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
                         }
                     }
                     if (list != "http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=33.43481395501595&long=-117.40255536675198&market=socal&sf=&sold_within_days=10&v=8&zoomLevel=7&pkg=-&status=131&time_on_market_range=-&v=8&num_homes=1500000&sp=t&al=3") {
-                        var t = new WebClient().DownloadString(processor + "?action=listrunended&list=" + list.Replace(" ", "+").Replace("&", "%26"));
+                        new WebClient().DownloadString(processor + "?action=listrunended&list=" + list.Replace(" ", "+").Replace("&", "%26"));
                     }
                     Console.WriteLine("===============================================");
                     Console.WriteLine("================= END =========================");
