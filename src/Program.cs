@@ -473,7 +473,7 @@ http://www.redfin.com/stingray/do/cacheable-gis-search?disp_mode=M&lat=41.226137
         /// Performs the sql query then returns a resulting set of data
         /// </summary>
         /// <param name="sql">sql command to execute</param>
-        /// <returns>a dataset of the resulting returned data</returns>
+        /// <returns>a table of the resulting returned data</returns>
         public static DataTable GetDataTable(string sql) {
             var count = 10;
             var lastexception = new Exception("none");
